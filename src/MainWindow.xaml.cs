@@ -240,6 +240,7 @@ namespace DeltaruneTranslationHelper
                 if (result == MessageBoxResult.Yes)
                 {
                     Save_Click(null, null);
+                    e.Cancel = _isDirty;
                 }
                 else if (result == MessageBoxResult.Cancel)
                 {
@@ -296,7 +297,7 @@ namespace DeltaruneTranslationHelper
 
         private void Exit_Click(object sender, RoutedEventArgs e)
         {
-            Application.Current.Shutdown();
+            this.Close();
         }
         
         private void DialogueListBox_SelectionChanged(object sender, SelectionChangedEventArgs e)

@@ -60,7 +60,7 @@ namespace DeltaruneTranslationHelper
                 if (_playButton != null) _playButton.IsEnabled = false;
                 await DrawAnimatedTextAsync(layout, _animationCts.Token);
             }
-            catch (OperationCanceledException) { DrawLayout(layout); }
+            catch (OperationCanceledException) { }
             finally { if (_playButton != null && !_animationCts.IsCancellationRequested) _playButton.IsEnabled = true; }
         }
 
@@ -269,6 +269,10 @@ namespace DeltaruneTranslationHelper
                     }
                     else if (inline is InlineUIContainer originalContainer && originalContainer.Child is Rectangle originalRect)
                     {
+                        if (layout.Pauses.TryGetValue(charCounter, out int pauseDuration))
+                        {
+                            await Task.Delay(pauseDuration, token);
+                        }
                         var animatedRect = new Rectangle { Width = originalRect.Width, Height = originalRect.Height };
                         animatedLine.Inlines.Add(new InlineUIContainer(animatedRect));
                         charCounter++;
