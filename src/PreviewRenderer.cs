@@ -188,9 +188,9 @@ namespace DeltaruneTranslationHelper
             if (code == "&" || code == "%") { return true; }
             if (code.StartsWith("^"))
             {
-                if (int.TryParse(code.Substring(1), out int delaySeconds))
+                if (int.TryParse(code.Substring(1), out int delayTenths))
                 {
-                    state.Pauses[charCounter] = delaySeconds * 100;
+                    state.Pauses[charCounter] = delayTenths * 100;
                 }
                 return true;
             }
