@@ -73,25 +73,25 @@ namespace DeltaruneTranslationHelper
         private LayoutResult ParseAndLayoutText(string rawText)
         {
             var result = new LayoutResult();
-            var tempState = new DialogueState();
-            if (string.IsNullOrEmpty(rawText)) { result.Pauses = tempState.Pauses; return result; }
+            var state = new DialogueState();
+            if (string.IsNullOrEmpty(rawText)) { result.Pauses = state.Pauses; return result; }
 
             var boxes = rawText.Split('/');
             int globalCharCounter = 0;
 
             foreach (var box in boxes)
             {
-                tempState.ResetForNextBox();
+                state.ResetForNextBox();
 
                 var currentPos = new Point(0, PADDING_TOP);
 
                 var tokenRegex = new Regex(@"(\\\w\w?|\^\d|&|%|\s+|[^\s\\^&%/]+)");
                 var matches = tokenRegex.Matches(box);
                 
-                tempState.IsPortraitActive = box.Contains("\\F") || box.Contains("\\E");
+                state.IsPortraitActive = box.Contains("\\F") || box.Contains("\\E");
 
-                double asteriskX = tempState.IsPortraitActive ? PORTRAIT_ASTERISK_X : NO_PORTRAIT_ASTERISK_X;
-                double startX = tempState.IsPortraitActive ? PORTRAIT_TEXT_START_X : NO_PORTRAIT_TEXT_START_X;
+                double asteriskX = state.IsPortraitActive ? PORTRAIT_ASTERISK_X : NO_PORTRAIT_ASTERISK_X;
+                double startX = state.IsPortraitActive ? PORTRAIT_TEXT_START_X : NO_PORTRAIT_TEXT_START_X;
                 double actualWrapWidth = _canvas.ActualWidth > 0 ? _canvas.ActualWidth - startX - PADDING_RIGHT - SAFETY_MARGIN : 400;
 
                 var currentLineInlines = new List<Inline>();
@@ -120,7 +120,7 @@ namespace DeltaruneTranslationHelper
                 {
                     var token = match.Value;
 
-                    if (ProcessControlCode(token, tempState, ref globalCharCounter))
+                    if (ProcessControlCode(token, state, ref globalCharCounter))
                     {
                         if (token == "&") { createNewLineBlock(); }
                         continue;
@@ -169,7 +169,7 @@ namespace DeltaruneTranslationHelper
                         createNewLineBlock();
                     }
 
-                    var tokenRun = new Run(token) { Foreground = tempState.CurrentColor, FontFamily = _gameFontFamily, FontSize = PREVIEW_FONT_SIZE };
+                    var tokenRun = new Run(token) { Foreground = state.CurrentColor, FontFamily = _gameFontFamily, FontSize = PREVIEW_FONT_SIZE };
                     currentLineInlines.Add(tokenRun);
                     currentLineWidth += tokenSize.Width;
                     globalCharCounter += token.Length;
@@ -179,7 +179,7 @@ namespace DeltaruneTranslationHelper
                 globalCharCounter++;
             }
 
-            result.Pauses = tempState.Pauses;
+            result.Pauses = state.Pauses;
             return result;
         }
 
